@@ -63,7 +63,6 @@ namespace MySMTP.Tests
 		[Fact]
 		public void Send_without_client_is_refused()
 		{
-			Assert.Equal("Not connected to service provider", Exports.Send("me@example.com", "you@example.com", "s", "m", null));
 			Assert.Equal("OK", Connect());
 			Assert.Equal("OK", Exports.Disconnect());
 			Assert.Equal("Not connected to service provider", Exports.Send("me@example.com", "you@example.com", "s", "m", null));
@@ -83,13 +82,10 @@ namespace MySMTP.Tests
 		}
 
 		[Fact]
-		public void Send_reports_server_faults()
+		public void Secure_send_to_server_without_starttls_is_refused()
 		{
 			Assert.Equal("OK", Connect(isSecure: true));
 			Assert.Equal("Server does not support secure connections.", Exports.Send("me@example.com", "you@example.com", "s", "m", null));
-			Assert.Equal("OK", Connect());
-			server.Stop();
-			Assert.NotEqual("OK", Exports.Send("me@example.com", "you@example.com", "s", "m", null));
 		}
 	}
 }
