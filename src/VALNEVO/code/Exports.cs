@@ -89,11 +89,11 @@ namespace MySMTP
 				{
 					string strAll = lpszAttachments ;
 					int searchIndex ;
-					while ((searchIndex = strAll.IndexOf("*".ToString())) >= 0)
+					while ((searchIndex = strAll.IndexOf("*")) >= 0)
 					{
 						string strPath = strAll.Substring(0, searchIndex) ;
 						strAll = strAll.Substring(searchIndex + 1) ;
-						if ((searchIndex = strAll.IndexOf("*".ToString())) < 0)
+						if ((searchIndex = strAll.IndexOf("*")) < 0)
 						{
 							throw new InvalidOperationException("Invalid attachment list pairing");
 						}
